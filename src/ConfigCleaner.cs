@@ -88,10 +88,10 @@ namespace TouchDisplayLinkConnectivityImprovementTool
                 {
                     if (key != null)
                     {
-                        var v1 = key.GetValue(ProductNameFieldName) as string;
-                        if (!string.IsNullOrEmpty(v1))
+                        var productName = key.GetValue(ProductNameFieldName) as string;
+                        if (!string.IsNullOrEmpty(productName))
                         {
-                            if (string.Compare(v1, ProductNameFieldValue) == 0)
+                            if (string.Compare(productName, ProductNameFieldValue) == 0)
                                 applicable = true;
                         }
                     }
