@@ -194,7 +194,7 @@ namespace TouchDisplayLinkConnectivityImprovementTool
         /// <param name="fileName"></param>
         private static void GetAccessControl(string fileName)
         {
-            string userName = WindowsIdentity.GetCurrent().Name.ToString();
+            string userName = WindowsIdentity.GetCurrent().Name;
             var nTAccount = new NTAccount(userName);
 
             try
