@@ -195,7 +195,7 @@ namespace TouchDisplayLinkConnectivityImprovementTool
         private static void GetAccessControl(string fileName)
         {
             string userName = WindowsIdentity.GetCurrent().Name;
-            var nTAccount = new NTAccount(userName);
+            var ntAccount = new NTAccount(userName);
 
             try
             {
@@ -203,10 +203,10 @@ namespace TouchDisplayLinkConnectivityImprovementTool
                 FileSecurity securityInfo = File.GetAccessControl(fileName);
 
                 //削除するファイルのオーナー情報を現在のユーザー名に変更します。
-                securityInfo.SetOwner(nTAccount);
+                securityInfo.SetOwner(ntAccount);
 
                 //ユーザーにフルコントロールの権限を与えます。
-                FileSystemAccessRule rule = new FileSystemAccessRule(nTAccount, FileSystemRights.FullControl, AccessControlType.Allow);
+                FileSystemAccessRule rule = new FileSystemAccessRule(ntAccount, FileSystemRights.FullControl, AccessControlType.Allow);
                 securityInfo.SetAccessRule(rule);
                 File.SetAccessControl(fileName, securityInfo);
 
